@@ -13,19 +13,44 @@ using Xunit;
 public class InstallerTests : IDisposable
 {
     static readonly Assembly Built = Assembly.Load("HaixianSetup");
-    readonly string root = Path.Combine(Path.GetTempPath(), "hxtest_" + Guid.NewGuid().ToString("N"));
+    // The same Program.cs, built into this assembly with an incomplete payload.zip.
+    static readonly Assembly Incomplete = typeof(InstallerTests).Assembly;
+    static readonly string[] Keep = { "config.json", "history.jsonl", "chain.log" };
+    string root;
     string App { get { return Path.Combine(root, "HaixianLiveShield"); } }
 
     public InstallerTests()
     {
-        Directory.CreateDirectory(root);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        Home(Path.GetTempPath());
     }
 
     public void Dispose()
     {
-        Launched(App);
-        try { Directory.Delete(root, true); } catch { }
+        try { Directory.Delete(root, true); } catch { File.Delete(root); }
+    }
+
+    void Home(string parent)
+    {
+        root = Path.Combine(parent, "hxtest_" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+    }
+
+    // An install of 1.5.9 whose exe is a copy of sleep, and whose files each hold their own name.
+    void Old()
+    {
+        Directory.CreateDirectory(App);
+        File.Copy("/bin/sleep", Path.Combine(App, "海鲜直播盾.exe"));
+        File.WriteAllText(Path.Combine(App, "version.txt"), "1.5.9");
+        foreach (string f in Keep) File.WriteAllText(Path.Combine(App, f), f);
+        File.WriteAllText(Path.Combine(App, "old.txt"), "old.txt");
+    }
+
+    void AssertOldInPlace()
+    {
+        Assert.Equal("1.5.9", File.ReadAllText(Path.Combine(App, "version.txt")));
+        foreach (string f in Keep) Assert.Equal(f, File.ReadAllText(Path.Combine(App, f)));
+        Assert.True(File.Exists(Path.Combine(App, "old.txt")));
+        Assert.Empty(Directory.GetDirectories(root, "HaixianLiveShield.old*"));
     }
 
     [Fact]
@@ -36,6 +61,92 @@ public class InstallerTests : IDisposable
             Assert.True(new FileInfo(Path.Combine(App, f)).Length > 0, f);
         Assert.Equal("1.6.7", File.ReadAllText(Path.Combine(App, "version.txt")).Trim());
         Assert.True(Launched(App));
+    }
+
+    [Fact]
+    public void CurrentInstallIsLaunchedAndNotReplaced()
+    {
+        Assert.Equal(0, Run(Built));
+        Launched(App);
+        File.WriteAllText(Path.Combine(App, "mine.txt"), "");
+        File.WriteAllText(Path.Combine(App, "version.txt"), "1.6.10");
+        Assert.Equal(0, Run(Built));
+        Assert.True(File.Exists(Path.Combine(App, "mine.txt")));
+        Assert.True(Launched(App));
+    }
+
+    [Fact]
+    public void VersionsCompareByNumberInTheirOwnPosition()
+    {
+        Type t = Built.GetType("Program");
+        Func<string, bool> current = have => (bool)t.GetMethod("NewerOrSame", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { have, "1.6.7" });
+        Assert.True(current("1.6.10"));
+        Assert.True(current("1.6.7.0"));
+        Assert.True(current("2"));
+        Assert.False(current("1.5.9"));
+        Assert.False(current("1.6.x"));
+        string missing = (string)t.GetMethod("ReadVersion", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { root });
+        Assert.False(current(missing));
+    }
+
+    [Fact]
+    public void UpgradeStopsTheAppSwapsTheFolderAndKeepsUserFiles()
+    {
+        Old();
+        Directory.CreateDirectory(App + ".old-earlier");
+        Process running = Process.Start(new ProcessStartInfo(Path.Combine(App, "海鲜直播盾.exe"), "30") { UseShellExecute = false });
+        Assert.Equal(0, Run(Built));
+        Assert.True(running.HasExited);
+        Assert.Equal("1.6.7", File.ReadAllText(Path.Combine(App, "version.txt")).Trim());
+        foreach (string f in Keep) Assert.Equal(f, File.ReadAllText(Path.Combine(App, f)));
+        Assert.False(File.Exists(Path.Combine(App, "old.txt")));
+        Assert.Empty(Directory.GetDirectories(root, "HaixianLiveShield.old*"));
+        Assert.True(Launched(App));
+    }
+
+    [Fact]
+    public void HeldLockEndsWithTwoAndTouchesNothing()
+    {
+        var held = new ManualResetEvent(false);
+        var done = new ManualResetEvent(false);
+        var holder = new Thread(() =>
+        {
+            using (var m = new Mutex(true, @"Global\haixian_setup_lock")) { held.Set(); done.WaitOne(); m.ReleaseMutex(); }
+        });
+        holder.Start();
+        held.WaitOne();
+        try { Assert.Equal(2, Run(Built)); }
+        finally { done.Set(); holder.Join(); }
+        Assert.False(Directory.Exists(root));
+    }
+
+    [Fact]
+    public void IncompletePackageLeavesTheOldInstallAndNoTempFolder()
+    {
+        Old();
+        int temps = Directory.GetDirectories(Path.GetTempPath(), "hxsetup_*").Length;
+        Assert.Equal(1, Run(Incomplete));
+        AssertOldInPlace();
+        Assert.Equal(temps, Directory.GetDirectories(Path.GetTempPath(), "hxsetup_*").Length);
+    }
+
+    [Fact]
+    public void FailedMoveIntoPlaceRollsBack()
+    {
+        // On tmpfs, apart from the temp folder, so moving the unpacked folder in fails.
+        Home("/dev/shm");
+        Old();
+        Assert.Equal(1, Run(Built));
+        AssertOldInPlace();
+    }
+
+    [Fact]
+    public void InstallFolderThatCannotBeMadeFails()
+    {
+        File.WriteAllText(root, "");
+        Assert.Equal(1, Run(Built));
     }
 
     // Calls Main, closes each message box it shows, then lets go of the lock it keeps.
@@ -62,20 +173,21 @@ public class InstallerTests : IDisposable
 
     [DllImport("libc")] static extern int readlink(string path, byte[] buf, int size);
 
-    // Tells whether the app exe in dir runs with dir as its working folder, and ends every copy.
+    // Waits up to 5 s for the app exe in dir to run with dir as its working folder, and ends it.
     static bool Launched(string dir)
     {
         bool seen = false;
-        foreach (Process p in Process.GetProcesses())
-            try
-            {
-                string proc = "/proc/" + p.Id;
-                if (!File.ReadAllText(proc + "/cmdline").Contains(Path.Combine(dir, "海鲜直播盾.exe"))) continue;
-                var buf = new byte[4096];
-                seen |= Encoding.UTF8.GetString(buf, 0, readlink(proc + "/cwd", buf, buf.Length)) == dir;
-                p.Kill();
-            }
-            catch { }
+        for (int i = 0; i < 50 && !seen; i++, Thread.Sleep(100))
+            foreach (Process p in Process.GetProcesses())
+                try
+                {
+                    string proc = "/proc/" + p.Id;
+                    if (!File.ReadAllText(proc + "/cmdline").Contains(Path.Combine(dir, "海鲜直播盾.exe"))) continue;
+                    var buf = new byte[4096];
+                    seen |= Encoding.UTF8.GetString(buf, 0, readlink(proc + "/cwd", buf, buf.Length)) == dir;
+                    p.Kill();
+                }
+                catch { }
         return seen;
     }
 }
