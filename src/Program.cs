@@ -233,7 +233,8 @@ internal static class Program
                 if (File.Exists(src)) File.Copy(src, Path.Combine(backupDir, name), true);
             }
         }
-        catch { }
+        // Without the backup the old folder would hold the only copy, so setup stops here.
+        catch (Exception ex) { throw new IOException("备份用户数据失败：" + ex.Message, ex); }
     }
 
     static void RestoreUserData(string baseDir)
@@ -243,9 +244,9 @@ internal static class Program
         {
             string src = Path.Combine(backupDir, name);
             string dst = Path.Combine(baseDir, name);
-            // A saved file is copied back only when the new package did not ship its own copy, so
-            // packaged files take precedence.
-            try { if (File.Exists(src) && !File.Exists(dst)) File.Copy(src, dst, true); }
+            // A saved file is always copied back, over any copy the new package shipped, so user
+            // files are never overwritten by packaged defaults.
+            try { if (File.Exists(src)) File.Copy(src, dst, true); }
             catch { }
         }
         // Failures are ignored per file, so one locked file does not stop the rest.

@@ -104,6 +104,12 @@ public class InstallerTests : IDisposable
         Assert.False(File.Exists(Path.Combine(App, "old.txt")));
         Assert.Empty(Directory.GetDirectories(root, "HaixianLiveShield.old*"));
         Assert.True(Launched(App));
+        // A saved file goes back over a copy that the package shipped.
+        Type t = Built.GetType("Program");
+        t.GetMethod("BackupUserData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { App });
+        File.WriteAllText(Path.Combine(App, "config.json"), "{}");
+        t.GetMethod("RestoreUserData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { App });
+        Assert.Equal("config.json", File.ReadAllText(Path.Combine(App, "config.json")));
     }
 
     [Fact]
