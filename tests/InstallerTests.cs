@@ -78,16 +78,13 @@ public class InstallerTests : IDisposable
     [Fact]
     public void VersionsCompareByNumberInTheirOwnPosition()
     {
-        Type t = Built.GetType("Program");
-        Func<string, bool> current = have => (bool)t.GetMethod("NewerOrSame", BindingFlags.NonPublic | BindingFlags.Static)
-            .Invoke(null, new object[] { have, "1.6.7" });
+        Func<string, bool> current = have => (bool)Call(Built, "NewerOrSame", have, "1.6.7");
         Assert.True(current("1.6.10"));
         Assert.True(current("1.6.7.0"));
         Assert.True(current("2"));
         Assert.False(current("1.5.9"));
         Assert.False(current("1.6.x"));
-        string missing = (string)t.GetMethod("ReadVersion", BindingFlags.NonPublic | BindingFlags.Static)
-            .Invoke(null, new object[] { root });
+        string missing = (string)Call(Built, "ReadVersion", root);
         Assert.False(current(missing));
     }
 
@@ -105,10 +102,9 @@ public class InstallerTests : IDisposable
         Assert.Empty(Directory.GetDirectories(root, "HaixianLiveShield.old*"));
         Assert.True(Launched(App));
         // A saved file goes back over a copy that the package shipped.
-        Type t = Built.GetType("Program");
-        t.GetMethod("BackupUserData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { App });
+        Call(Built, "BackupUserData", App);
         File.WriteAllText(Path.Combine(App, "config.json"), "{}");
-        t.GetMethod("RestoreUserData", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { App });
+        Call(Built, "RestoreUserData", App);
         Assert.Equal("config.json", File.ReadAllText(Path.Combine(App, "config.json")));
     }
 
@@ -166,7 +162,7 @@ public class InstallerTests : IDisposable
                 try { foreach (Form f in Application.OpenForms) f.Invoke((Action)f.Close); } catch { }
         });
         closer.Start();
-        try { return (int)t.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }); }
+        try { return (int)Call(asm, "Main", (object)new string[0]); }
         finally
         {
             stop.Set();
@@ -175,6 +171,12 @@ public class InstallerTests : IDisposable
             var m = (Mutex)fi.GetValue(null);
             if (m != null) { try { m.ReleaseMutex(); } catch { } m.Dispose(); fi.SetValue(null, null); }
         }
+    }
+
+    // Calls one of Program's private static methods.
+    static object Call(Assembly asm, string name, params object[] args)
+    {
+        return asm.GetType("Program").GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
     }
 
     [DllImport("libc")] static extern int readlink(string path, byte[] buf, int size);
